@@ -11,7 +11,7 @@ namespace Quavono.Tests
 
         static Installed Install(string installFolder = "app")
         {
-            return new Installed("001_QuavonoStartupHelper", installFolder);
+            return new Installed("Quavono.StartupHelper", installFolder);
         }
 
         static void Store(string folder, string mode)

@@ -7,7 +7,7 @@ namespace Quavono.Tests
     {
         static Installed Install(string tasks)
         {
-            var manager = new Installed("002_QuavonoStartupManager");
+            var manager = new Installed("Quavono.StartupManager");
             File.WriteAllText(Path.Combine(manager.Dir, "startup-tasks.txt"), tasks);
             return manager;
         }
